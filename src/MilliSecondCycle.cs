@@ -1,0 +1,306 @@
+using System;
+
+internal class MilliSecondCycle : IDisposable
+{
+        private delegate void DelegateOnMMTimer(uint timerID, uint msg, int user, int dw1, int dw2);
+
+        // 実行周期[msec]
+        public int StartTime;
+
+        // タイマーイベント
+        private System.Timers.Timer m_timer = null;
+
+        // 割り込みスレッド制御
+        private System.Runtime.InteropServices.GCHandle m_gcHandle;
+        private uint m_TimerID;
+
+        
+        // 実行実施(trueなら実行中，falseなら完了)
+        private bool m_isExcute = false;
+        // 最終実行時間
+        private ulong m_lastTime = 0;
+        private System.DateTime m_lastDateTime;
+        // タイマーレベル
+        private int m_timerValue;
+
+        // 割込みの排他制御用フラグ
+        unsafe private void* m_interruptMutex;
+
+        // シミュレーションデータバッファの残数
+        private int m_simulationDataBufferRemaining = 0;
+
+        // バッファがフルになった場合の割込み禁止フラグ(1で禁止)
+        private bool m_interruptDisableInBufferFullFlag = false;
+
+        // 割込み可否フラグ
+        private bool m_interruptEnableFlag = true;
+
+        // 強制終了フラグ
+        private bool m_terminationFlag = false;
+
+        public void StopTimer()
+        {
+            // A nonzero ID marks an active multimedia timer. It is killed before its GCHandle is
+            // freed, and both are cleared so a second call does nothing.
+            if (this.m_TimerID != 0)
+            {
+                NativeMethods.timeKillEvent(this.m_TimerID);
+                this.m_TimerID = 0;
+                this.m_gcHandle.Free();
+            }
+            if (this.m_timer != null)
+            {
+                this.m_timer.Stop();
+                this.m_timer.Close();
+                if ((((IDisposable)this.m_timer) != null))
+                    ((IDisposable)this.m_timer).Dispose();
+                this.m_timer = null;
+            }
+        }
+
+        unsafe public void IncrementSimulationDataBufferRemaining()
+        {
+            //  割込みを禁止
+            NativeMethods.EnterCriticalSection(this.m_interruptMutex);
+
+            m_simulationDataBufferRemaining++;
+
+            // 割込みを許可
+            NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
+        }
+
+        unsafe public void ResetSimulationDataBufferRemaining()
+        {
+            //  割込みを禁止
+            NativeMethods.EnterCriticalSection(this.m_interruptMutex);
+
+            // Refills the remaining count to 2000 under the same lock that the tick loop uses for
+            // its decrements.
+            this.m_simulationDataBufferRemaining = 2000;
+
+            // 割込みを許可
+            NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
+        }
+
+        unsafe public void SetInterruptDisableInBufferFullFlag(bool flag)
+        {
+            //  割込みを禁止
+            NativeMethods.EnterCriticalSection(this.m_interruptMutex);
+
+            this.m_interruptDisableInBufferFullFlag = flag;
+
+            // 割込みを許可
+            NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
+        }
+
+
+        unsafe public void SetInterruptEnable(bool flag)
+        {
+            //  割込みを禁止
+            NativeMethods.EnterCriticalSection(this.m_interruptMutex);
+
+            if (flag)
+                this.m_interruptEnableFlag = true;
+            else
+                this.m_interruptEnableFlag = false;
+
+            // 割込みを許可
+            NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
+        }
+
+        public void SetTerminationFlag(bool flag)
+        {
+            this.m_terminationFlag = flag;
+        }
+
+        /// <summary>
+        /// Stops the timers first, then undoes timeBeginPeriod with the stored resolution and
+        /// deletes the critical section; the section must not be used after this.
+        /// </summary>
+        unsafe void Clean_Up_Native_Resources()
+        {
+            this.StopTimer();
+            
+            NativeMethods.timeEndPeriod(this.m_timerValue);
+            NativeMethods.DeleteCriticalSection(this.m_interruptMutex);
+        }
+
+
+
+
+        protected virtual void Dispose(bool disposing)
+        {
+            // Native cleanup runs only on the Dispose path.
+            if (disposing)
+            {
+                Clean_Up_Native_Resources();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+
+        // マルチスレッドタイマーイベント
+        unsafe private void OnMMTimer(uint t, uint i, int j, int k, int l)
+        {
+
+            bool ff = true;
+
+            // Skips a callback that arrives while a previous catch-up loop is still running, so
+            // the same milliseconds are not replayed twice.
+            if (m_isExcute)
+                return;
+
+            m_isExcute = true;
+
+            // 現在時刻からリアルタイムに制御する
+            ulong m_nowTime;
+
+            m_nowTime = NativeMethods.timeGetTime();
+            // timeGetTime returns a 32-bit millisecond count widened to ulong, so this difference
+            // is never negative and the test only catches equality, meaning no millisecond has
+            // elapsed since the last tick.
+            if (m_nowTime - m_lastTime <= 0)
+            {
+                m_isExcute = false;
+                return;
+            }
+            // One emulated interrupt is fired per elapsed millisecond to catch up. For example,
+            // m_lastTime 1000 and m_nowTime 1004 run four iterations in one callback.
+            for (ulong initIdx = 0; initIdx < m_nowTime - m_lastTime; initIdx++)
+            {
+                //  割込みを禁止
+                NativeMethods.EnterCriticalSection(this.m_interruptMutex);
+
+
+                if (this.m_interruptEnableFlag == ff)
+                {
+                    //  バッファ不足時に割込み禁止の場合
+                    if (this.m_interruptDisableInBufferFullFlag)
+                    {
+                        //  バッファが満杯でなければ
+                        if (this.m_simulationDataBufferRemaining > 0)
+                        {
+                            // Breaking here leaves the loop while the critical section entered
+                            // above is still held, and m_lastTime is still set to m_nowTime, so
+                            // the remaining milliseconds are dropped.
+                            if (this.m_terminationFlag)
+                                break;
+
+                            // 割込通知
+                            NativeMethods.EmuTImerInterrupt();
+
+                            //  残数を1減少
+                            this.m_simulationDataBufferRemaining--;
+                        }
+                    }
+                    else
+                    {
+                        if (this.m_terminationFlag)
+                            break;
+
+                        //  バッファフル時の割込み禁止でない場合
+                        NativeMethods.EmuTImerInterrupt();
+
+                        //  残数を1減少
+                        if (this.m_simulationDataBufferRemaining > 0)
+                            this.m_simulationDataBufferRemaining--;
+                    }
+                }
+
+                // 割込みを許可
+                NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
+            }
+
+            // タイマー割り込み回数更新
+            m_lastTime = m_nowTime;
+
+            m_isExcute = false;
+        }
+
+        unsafe private void OnTimerEvent(Object obj, System.Timers.ElapsedEventArgs ev)
+        {
+            bool flag = true;
+
+            if (this.m_timer == null)
+                return;
+
+            // The timer is disabled while the catch-up loop runs so Elapsed cannot re-enter, and
+            // it is enabled again at the end. The early return below exits without re-enabling it.
+            this.m_timer.Enabled = false;
+
+            // タイマー割り込み関数内でラチェット処理を実施する
+            // 制御周期に応じて所定回数制御する
+
+            ulong nowTime;
+
+            nowTime = NativeMethods.timeGetTime();
+
+            // When no time has passed this returns before m_isExcute is set and leaves the timer
+            // disabled.
+            if (nowTime - m_lastTime <= 0)
+            {
+                return;
+            }
+
+            this.m_isExcute = true;
+
+            for (ulong i = 0; i < nowTime - m_lastTime; i++)
+            {
+                //  割込みを禁止
+                NativeMethods.EnterCriticalSection(this.m_interruptMutex);
+
+
+                if (this.m_interruptEnableFlag == flag)
+                {
+                    //  バッファ不足時に割込み禁止の場合
+                    if (this.m_interruptDisableInBufferFullFlag)
+                    {
+                        //  バッファが満杯でなければ
+                        if (this.m_simulationDataBufferRemaining > 0)
+                        {
+                            if (this.m_terminationFlag)
+                                break;
+
+                            // 割込通知
+                            NativeMethods.EmuTImerInterrupt();
+
+                            //  残数を1減少
+                            this.m_simulationDataBufferRemaining--;
+
+                        }
+                    }
+                    else
+                    {
+                        //  バッファフル時の割込み禁止でない場合
+                        if (this.m_terminationFlag)
+                            break;
+
+                        // 割込通知
+                        NativeMethods.EmuTImerInterrupt();
+
+                        //  残数を1減少
+                        if (this.m_simulationDataBufferRemaining > 0)
+                            this.m_simulationDataBufferRemaining--;
+
+                    }
+                }
+
+
+                //  割込みを許可
+                NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
+            }
+
+            m_lastTime = nowTime;
+            this.m_isExcute = false;
+
+
+            if (this.m_timer != null)
+                this.m_timer.Enabled = true;
+
+        }
+}
