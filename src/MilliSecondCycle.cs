@@ -38,6 +38,33 @@ internal class MilliSecondCycle : IDisposable
         // 強制終了フラグ
         private bool m_terminationFlag = false;
 
+        unsafe public MilliSecondCycle()
+        {
+            // 実行周期とタイマー分解能は1msec
+            this.StartTime = 1;
+            this.m_timerValue = 1;
+
+            // 割込みの排他制御用クリティカルセクション(CRITICAL_SECTION は64ビットで40バイト)
+            this.m_interruptMutex = (void*)System.Runtime.InteropServices.Marshal.AllocHGlobal(40);
+            NativeMethods.InitializeCriticalSection(this.m_interruptMutex);
+
+            NativeMethods.timeBeginPeriod(this.m_timerValue);
+            this.m_lastTime = NativeMethods.timeGetTime();
+
+            // マルチメディアタイマー(TIME_PERIODIC)を開始し，できなければタイマーイベントで代用する
+            DelegateOnMMTimer onMMTimer = new DelegateOnMMTimer(this.OnMMTimer);
+            this.m_gcHandle = System.Runtime.InteropServices.GCHandle.Alloc(onMMTimer);
+            this.m_TimerID = NativeMethods.timeSetEvent((uint)this.StartTime, (uint)this.m_timerValue,
+                System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(onMMTimer), IntPtr.Zero, 1);
+            if (this.m_TimerID == 0)
+            {
+                this.m_gcHandle.Free();
+                this.m_timer = new System.Timers.Timer(this.StartTime);
+                this.m_timer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnTimerEvent);
+                this.m_timer.Start();
+            }
+        }
+
         public void StopTimer()
         {
             // A nonzero ID marks an active multimedia timer. It is killed before its GCHandle is
@@ -123,6 +150,7 @@ internal class MilliSecondCycle : IDisposable
             
             NativeMethods.timeEndPeriod(this.m_timerValue);
             NativeMethods.DeleteCriticalSection(this.m_interruptMutex);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)this.m_interruptMutex);
         }
 
 
@@ -230,7 +258,7 @@ internal class MilliSecondCycle : IDisposable
                 return;
 
             // The timer is disabled while the catch-up loop runs so Elapsed cannot re-enter, and
-            // it is enabled again at the end. The early return below exits without re-enabling it.
+            // it is enabled again at the end and at the early return below.
             this.m_timer.Enabled = false;
 
             // タイマー割り込み関数内でラチェット処理を実施する
