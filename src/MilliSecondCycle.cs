@@ -268,10 +268,12 @@ internal class MilliSecondCycle : IDisposable
 
             nowTime = NativeMethods.timeGetTime();
 
-            // When no time has passed this returns before m_isExcute is set and leaves the timer
-            // disabled.
+            // When no time has passed this returns before m_isExcute is set, with the timer
+            // enabled again.
             if (nowTime - m_lastTime <= 0)
             {
+                if (this.m_timer != null)
+                    this.m_timer.Enabled = true;
                 return;
             }
 
