@@ -189,17 +189,17 @@ internal class MilliSecondCycle : IDisposable
             ulong m_nowTime;
 
             m_nowTime = NativeMethods.timeGetTime();
-            // timeGetTime returns a 32-bit millisecond count widened to ulong, so this difference
-            // is never negative and the test only catches equality, meaning no millisecond has
-            // elapsed since the last tick.
-            if (m_nowTime - m_lastTime <= 0)
+            // timeGetTime counts milliseconds in 32 bits and wraps after about 49.7 days, so the
+            // difference is taken in 32 bits, and the test only catches equality, meaning no
+            // millisecond has elapsed since the last tick.
+            if ((uint)(m_nowTime - m_lastTime) <= 0)
             {
                 m_isExcute = false;
                 return;
             }
             // One emulated interrupt is fired per elapsed millisecond to catch up. For example,
             // m_lastTime 1000 and m_nowTime 1004 run four iterations in one callback.
-            for (ulong initIdx = 0; initIdx < m_nowTime - m_lastTime; initIdx++)
+            for (ulong initIdx = 0; initIdx < (uint)(m_nowTime - m_lastTime); initIdx++)
             {
                 //  割込みを禁止
                 NativeMethods.EnterCriticalSection(this.m_interruptMutex);
@@ -213,11 +213,14 @@ internal class MilliSecondCycle : IDisposable
                         //  バッファが満杯でなければ
                         if (this.m_simulationDataBufferRemaining > 0)
                         {
-                            // Breaking here leaves the loop while the critical section entered
-                            // above is still held, and m_lastTime is still set to m_nowTime, so
-                            // the remaining milliseconds are dropped.
+                            // The critical section is left before the loop breaks, and
+                            // m_lastTime is still set to m_nowTime, so the remaining
+                            // milliseconds are dropped.
                             if (this.m_terminationFlag)
+                            {
+                                NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
                                 break;
+                            }
 
                             // 割込通知
                             NativeMethods.EmuTImerInterrupt();
@@ -229,7 +232,10 @@ internal class MilliSecondCycle : IDisposable
                     else
                     {
                         if (this.m_terminationFlag)
+                        {
+                            NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
                             break;
+                        }
 
                         //  バッファフル時の割込み禁止でない場合
                         NativeMethods.EmuTImerInterrupt();
@@ -270,7 +276,7 @@ internal class MilliSecondCycle : IDisposable
 
             // When no time has passed this returns before m_isExcute is set, with the timer
             // enabled again.
-            if (nowTime - m_lastTime <= 0)
+            if ((uint)(nowTime - m_lastTime) <= 0)
             {
                 if (this.m_timer != null)
                     this.m_timer.Enabled = true;
@@ -279,7 +285,7 @@ internal class MilliSecondCycle : IDisposable
 
             this.m_isExcute = true;
 
-            for (ulong i = 0; i < nowTime - m_lastTime; i++)
+            for (ulong i = 0; i < (uint)(nowTime - m_lastTime); i++)
             {
                 //  割込みを禁止
                 NativeMethods.EnterCriticalSection(this.m_interruptMutex);
@@ -294,7 +300,10 @@ internal class MilliSecondCycle : IDisposable
                         if (this.m_simulationDataBufferRemaining > 0)
                         {
                             if (this.m_terminationFlag)
+                            {
+                                NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
                                 break;
+                            }
 
                             // 割込通知
                             NativeMethods.EmuTImerInterrupt();
@@ -308,7 +317,10 @@ internal class MilliSecondCycle : IDisposable
                     {
                         //  バッファフル時の割込み禁止でない場合
                         if (this.m_terminationFlag)
+                        {
+                            NativeMethods.LeaveCriticalSection(this.m_interruptMutex);
                             break;
+                        }
 
                         // 割込通知
                         NativeMethods.EmuTImerInterrupt();

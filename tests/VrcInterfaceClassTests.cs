@@ -88,5 +88,48 @@ public class VrcInterfaceClassTests : IDisposable
             AssertNoInterruptFor100Msec();
             Assert.Equal(count + 2000, VrcTimerInterruptCount());
         }
+
+        // Sets the termination flag while the cycle's tick loop runs, then takes the critical
+        // section from a new thread, which hangs if the loop has ended still holding it.
+        private static void AssertTerminationLeavesTheLock(MilliSecondCycle cycle, bool inhibitInBufferFull)
+        {
+            cycle.SetTerminationFlag(false);
+            cycle.SetInterruptDisableInBufferFullFlag(inhibitInBufferFull);
+            cycle.ResetSimulationDataBufferRemaining();
+            AssertInterruptsFollow(() => cycle.SetInterruptEnable(true));
+
+            cycle.SetTerminationFlag(true);
+            Thread.Sleep(100);
+            Thread thread = new Thread(() => cycle.SetInterruptEnable(false)) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(5)));
+        }
+
+        [Fact]
+        public void SetTerminationFlag_EndsBothTickLoopsWithTheLockLeft()
+        {
+            // The multimedia timer stand-in has 16 timers, so the 17th cycle runs on the
+            // fallback timer. Only the cycle under test fires interrupts.
+            MilliSecondCycle[] cycles = new MilliSecondCycle[17];
+            try
+            {
+                for (int i = 0; i < cycles.Length; i++)
+                {
+                    cycles[i] = new MilliSecondCycle();
+                    cycles[i].SetInterruptEnable(false);
+                }
+                foreach (MilliSecondCycle cycle in new[] { cycles[0], cycles[16] })
+                {
+                    AssertTerminationLeavesTheLock(cycle, true);
+                    AssertTerminationLeavesTheLock(cycle, false);
+                }
+            }
+            finally
+            {
+                foreach (MilliSecondCycle cycle in cycles)
+                    if (cycle != null)
+                        cycle.Dispose();
+            }
+        }
 }
 }
