@@ -144,7 +144,7 @@ internal class MilliSecondCycle : IDisposable
         /// Stops the timers first, then undoes timeBeginPeriod with the stored resolution and
         /// deletes the critical section; the section must not be used after this.
         /// </summary>
-        unsafe void Clean_Up_Native_Resources()
+        unsafe void CleanUpNativeResources()
         {
             this.StopTimer();
             
@@ -161,7 +161,7 @@ internal class MilliSecondCycle : IDisposable
             // Native cleanup runs only on the Dispose path.
             if (disposing)
             {
-                Clean_Up_Native_Resources();
+                CleanUpNativeResources();
             }
         }
 
