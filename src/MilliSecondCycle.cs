@@ -173,7 +173,7 @@ internal class MilliSecondCycle : IDisposable
 
 
         // マルチスレッドタイマーイベント
-        unsafe private void OnMMTimer(uint t, uint i, int j, int k, int l)
+        unsafe private void OnMMTimer(uint timerID, uint msg, int user, int dw1, int dw2)
         {
 
             bool ff = true;
@@ -186,20 +186,20 @@ internal class MilliSecondCycle : IDisposable
             m_isExcute = true;
 
             // 現在時刻からリアルタイムに制御する
-            ulong m_nowTime;
+            ulong nowTime;
 
-            m_nowTime = NativeMethods.timeGetTime();
+            nowTime = NativeMethods.timeGetTime();
             // timeGetTime counts milliseconds in 32 bits and wraps after about 49.7 days, so the
             // difference is taken in 32 bits, and the test only catches equality, meaning no
             // millisecond has elapsed since the last tick.
-            if ((uint)(m_nowTime - m_lastTime) <= 0)
+            if ((uint)(nowTime - m_lastTime) <= 0)
             {
                 m_isExcute = false;
                 return;
             }
             // One emulated interrupt is fired per elapsed millisecond to catch up. For example,
-            // m_lastTime 1000 and m_nowTime 1004 run four iterations in one callback.
-            for (ulong initIdx = 0; initIdx < (uint)(m_nowTime - m_lastTime); initIdx++)
+            // m_lastTime 1000 and nowTime 1004 run four iterations in one callback.
+            for (ulong i = 0; i < (uint)(nowTime - m_lastTime); i++)
             {
                 //  割込みを禁止
                 NativeMethods.EnterCriticalSection(this.m_interruptMutex);
@@ -214,7 +214,7 @@ internal class MilliSecondCycle : IDisposable
                         if (this.m_simulationDataBufferRemaining > 0)
                         {
                             // The critical section is left before the loop breaks, and
-                            // m_lastTime is still set to m_nowTime, so the remaining
+                            // m_lastTime is still set to nowTime, so the remaining
                             // milliseconds are dropped.
                             if (this.m_terminationFlag)
                             {
@@ -251,7 +251,7 @@ internal class MilliSecondCycle : IDisposable
             }
 
             // タイマー割り込み回数更新
-            m_lastTime = m_nowTime;
+            m_lastTime = nowTime;
 
             m_isExcute = false;
         }
