@@ -176,8 +176,6 @@ internal class MilliSecondCycle : IDisposable
         unsafe private void OnMMTimer(uint timerID, uint msg, int user, int dw1, int dw2)
         {
 
-            bool ff = true;
-
             // Skips a callback that arrives while a previous catch-up loop is still running, so
             // the same milliseconds are not replayed twice.
             if (m_isExcute)
@@ -205,7 +203,7 @@ internal class MilliSecondCycle : IDisposable
                 NativeMethods.EnterCriticalSection(this.m_interruptMutex);
 
 
-                if (this.m_interruptEnableFlag == ff)
+                if (this.m_interruptEnableFlag)
                 {
                     //  バッファ不足時に割込み禁止の場合
                     if (this.m_interruptDisableInBufferFullFlag)
@@ -258,8 +256,6 @@ internal class MilliSecondCycle : IDisposable
 
         unsafe private void OnTimerEvent(Object obj, System.Timers.ElapsedEventArgs ev)
         {
-            bool flag = true;
-
             if (this.m_timer == null)
                 return;
 
@@ -291,7 +287,7 @@ internal class MilliSecondCycle : IDisposable
                 NativeMethods.EnterCriticalSection(this.m_interruptMutex);
 
 
-                if (this.m_interruptEnableFlag == flag)
+                if (this.m_interruptEnableFlag)
                 {
                     //  バッファ不足時に割込み禁止の場合
                     if (this.m_interruptDisableInBufferFullFlag)
