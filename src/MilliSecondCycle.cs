@@ -79,8 +79,7 @@ internal class MilliSecondCycle : IDisposable
             {
                 this.m_timer.Stop();
                 this.m_timer.Close();
-                if ((((IDisposable)this.m_timer) != null))
-                    ((IDisposable)this.m_timer).Dispose();
+                this.m_timer.Dispose();
                 this.m_timer = null;
             }
         }
