@@ -5,7 +5,7 @@ internal class MilliSecondCycle : IDisposable
         private delegate void DelegateOnMMTimer(uint timerID, uint msg, int user, int dw1, int dw2);
 
         // 実行周期[msec]
-        public int StartTime;
+        public int Period;
 
         // タイマーイベント
         private System.Timers.Timer m_timer = null;
@@ -21,7 +21,7 @@ internal class MilliSecondCycle : IDisposable
         private ulong m_lastTime = 0;
         private System.DateTime m_lastDateTime;
         // タイマーレベル
-        private int m_timerValue;
+        private int m_timerResolution;
 
         // 割込みの排他制御用フラグ
         unsafe private void* m_interruptMutex;
@@ -41,25 +41,25 @@ internal class MilliSecondCycle : IDisposable
         unsafe public MilliSecondCycle()
         {
             // 実行周期とタイマー分解能は1msec
-            this.StartTime = 1;
-            this.m_timerValue = 1;
+            this.Period = 1;
+            this.m_timerResolution = 1;
 
             // 割込みの排他制御用クリティカルセクション(CRITICAL_SECTION は64ビットで40バイト)
             this.m_interruptMutex = (void*)System.Runtime.InteropServices.Marshal.AllocHGlobal(40);
             NativeMethods.InitializeCriticalSection(this.m_interruptMutex);
 
-            NativeMethods.timeBeginPeriod(this.m_timerValue);
+            NativeMethods.timeBeginPeriod(this.m_timerResolution);
             this.m_lastTime = NativeMethods.timeGetTime();
 
             // マルチメディアタイマー(TIME_PERIODIC)を開始し，できなければタイマーイベントで代用する
             DelegateOnMMTimer onMMTimer = new DelegateOnMMTimer(this.OnMMTimer);
             this.m_gcHandle = System.Runtime.InteropServices.GCHandle.Alloc(onMMTimer);
-            this.m_TimerID = NativeMethods.timeSetEvent((uint)this.StartTime, (uint)this.m_timerValue,
+            this.m_TimerID = NativeMethods.timeSetEvent((uint)this.Period, (uint)this.m_timerResolution,
                 System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(onMMTimer), IntPtr.Zero, 1);
             if (this.m_TimerID == 0)
             {
                 this.m_gcHandle.Free();
-                this.m_timer = new System.Timers.Timer(this.StartTime);
+                this.m_timer = new System.Timers.Timer(this.Period);
                 this.m_timer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnTimerEvent);
                 this.m_timer.Start();
             }
@@ -147,7 +147,7 @@ internal class MilliSecondCycle : IDisposable
         {
             this.StopTimer();
             
-            NativeMethods.timeEndPeriod(this.m_timerValue);
+            NativeMethods.timeEndPeriod(this.m_timerResolution);
             NativeMethods.DeleteCriticalSection(this.m_interruptMutex);
             System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)this.m_interruptMutex);
         }
